@@ -364,9 +364,10 @@ namespace PeldaNia
             {
                 SetStatus("Procurando atualizações...");
                 Dictionary<string, object> m = null;
+                bool offline = false;
                 try { m = Net.GetManifest(cfg.Server); }
                 catch (InvalidDataException ex) { SetStatus("Atualização recusada: " + ex.Message); Log.Write("manifest: " + ex.Message); }
-                catch (Exception ex) { SetStatus("Sem conexão com o servidor. Verifique sua internet e tente de novo."); Log.Write("manifest: " + ex.Message); }
+                catch (Exception ex) { offline = true; SetStatus("Sem conexão com o servidor. Verifique sua internet e tente de novo."); Log.Write("manifest: " + ex.Message); }
 
                 if (m != null)
                 {
@@ -404,9 +405,10 @@ namespace PeldaNia
                 else flashReady = File.Exists(Settings.FlashPath);
 
                 CheckServerStatus();
-                // An existing "Sem conexão" message is kept instead of being replaced by "ready",
-                // so the player still sees that the manifest could not be fetched.
-                if (flashReady) SetStatus(lblStatus.Text.StartsWith("Sem conexão") ? lblStatus.Text : "Pronto para jogar.");
+                // The "Sem conexão" message is kept instead of being replaced by "ready", so the
+                // player still sees that the manifest could not be fetched. The flag is used because
+                // the label may not show that message yet: SetStatus only queues it for the UI thread.
+                if (flashReady && !offline) SetStatus("Pronto para jogar.");
                 SetProgress(100);
             }
             finally
