@@ -58,7 +58,10 @@ namespace PeldaNia.Tests
         public static string Answer(DialogResult answer)
         {
             Form box = WaitForm(f => f.GetType().Name == "MessageBoxForm", "caixa de mensagem");
-            return Get(() => { string text = Field<string>(box, "msgbox_text"); box.DialogResult = answer; return text; });
+            string text = Get(() => { box.DialogResult = answer; return Field<string>(box, "msgbox_text"); });
+            // The next box must not be mistaken for this one while it closes.
+            WaitFor(() => box.IsDisposed || !box.Visible, "caixa fechada");
+            return text;
         }
 
         public static T Field<T>(object o, string name)
