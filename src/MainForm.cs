@@ -364,10 +364,10 @@ namespace PeldaNia
             {
                 SetStatus("Procurando atualizações...");
                 Dictionary<string, object> m = null;
-                bool offline = false;
+                bool keepStatus = false;
                 try { m = Net.GetManifest(cfg.Server); }
                 catch (InvalidDataException ex) { SetStatus("Atualização recusada: " + ex.Message); Log.Write("manifest: " + ex.Message); }
-                catch (Exception ex) { offline = true; SetStatus("Sem conexão com o servidor. Verifique sua internet e tente de novo."); Log.Write("manifest: " + ex.Message); }
+                catch (Exception ex) { keepStatus = true; SetStatus("Sem conexão com o servidor. Verifique sua internet e tente de novo."); Log.Write("manifest: " + ex.Message); }
 
                 if (m != null)
                 {
@@ -395,8 +395,8 @@ namespace PeldaNia
                             Ui(delegate { Close(); });
                             return;
                         }
-                        catch (UnauthorizedAccessException) { SetStatus("Sem permissão para atualizar nesta pasta. Mova o launcher para Documentos ou Área de Trabalho."); }
-                        catch (Exception ex) { SetStatus("Falha ao atualizar o launcher: " + ex.Message); Log.Write("update: " + ex); }
+                        catch (UnauthorizedAccessException) { keepStatus = true; SetStatus("Sem permissão para atualizar nesta pasta. Mova o launcher para Documentos ou Área de Trabalho."); }
+                        catch (Exception ex) { keepStatus = true; SetStatus("Falha ao atualizar o launcher: " + ex.Message); Log.Write("update: " + ex); }
                     }
 
                     var fl = Net.Obj(m, "flash");
@@ -405,10 +405,11 @@ namespace PeldaNia
                 else flashReady = File.Exists(Settings.FlashPath);
 
                 CheckServerStatus();
-                // The "Sem conexão" message is kept instead of being replaced by "ready", so the
-                // player still sees that the manifest could not be fetched. The flag is used because
-                // the label may not show that message yet: SetStatus only queues it for the UI thread.
-                if (flashReady && !offline) SetStatus("Pronto para jogar.");
+                // A "Sem conexão" or failed-update message is kept instead of being replaced by
+                // "ready", so the player still sees that the manifest could not be fetched or the
+                // update failed. A flag is used because the label may not show that message yet:
+                // SetStatus only queues it for the UI thread.
+                if (flashReady && !keepStatus) SetStatus("Pronto para jogar.");
                 SetProgress(100);
             }
             finally

@@ -192,12 +192,19 @@ namespace PeldaNia.Tests
 
         public static string StubsText() { return File.Exists(StubsLog) ? File.ReadAllText(StubsLog) : ""; }
 
-        // Fresh settings aimed at the test server; the Flash Player already checked stays recorded,
+        // The Flash Player as an earlier start leaves it, so a test can start without the download.
+        public static void FlashInPlace()
+        {
+            Directory.CreateDirectory(Settings.DataDir);
+            File.Copy(Path.Combine(Root, "stubs", "build", "flashplayer.exe"), Settings.FlashPath, true);
+        }
+
+        // Fresh settings aimed at the test server; a Flash Player in place stays recorded as checked,
         // as it would on a second start.
         public static Settings Fresh(Action<Settings> setup = null)
         {
-            Settings old = Settings.Load();
-            var s = new Settings { Server = Url, FlashSha = old.FlashSha, FlashStamp = old.FlashStamp, MinimizeOnPlay = false };
+            bool flash = File.Exists(Settings.FlashPath);
+            var s = new Settings { Server = Url, FlashSha = flash ? Net.Sha256(Settings.FlashPath) : "", FlashStamp = Settings.Stamp(Settings.FlashPath), MinimizeOnPlay = false };
             if (setup != null) setup(s);
             s.Save();
             return s;
