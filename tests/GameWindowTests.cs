@@ -9,6 +9,7 @@ using Xunit;
 namespace PeldaNia.Tests
 {
     // The game window's jobs, opened from the launcher's JOGAR with the Flash Player stand-in.
+    [Collection("launcher")]
     public class GameWindowTests : IDisposable
     {
         public void Dispose() { Env.CloseAll(); Env.ResetData(); }

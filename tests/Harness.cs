@@ -124,6 +124,19 @@ namespace PeldaNia.Tests
         }
     }
 
+    // Every test class shares this collection, so the stand-ins stop once when the last test ends.
+    [CollectionDefinition("launcher")]
+    public class LauncherCollection : ICollectionFixture<StandIns> { }
+
+    public class StandIns : IDisposable
+    {
+        public void Dispose()
+        {
+            Env.CloseAll();
+            foreach (Process p in Env.Started) try { p.Kill(); } catch { }
+        }
+    }
+
     // The game server's stand-in, run from stubs/ on a free port with its own copy of the data,
     // and the launcher's forms started against it.
     static class Env
@@ -133,6 +146,7 @@ namespace PeldaNia.Tests
         public static readonly string StubsLog = Path.Combine(Path.GetTempPath(), "peldania-stubs-" + Guid.NewGuid().ToString("N") + ".log");
         public static string Url;
         static readonly List<string> requests = new List<string>();
+        public static readonly List<Process> Started = new List<Process>();
 
         static Env()
         {
@@ -159,7 +173,7 @@ namespace PeldaNia.Tests
             { UseShellExecute = false, RedirectStandardOutput = true });
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
             p.BeginOutputReadLine();
-            AppDomain.CurrentDomain.ProcessExit += delegate { try { p.Kill(); } catch { } };
+            Started.Add(p);
             string url = "http://localhost:" + port;
             for (int i = 0; i < 100; i++)
             {

@@ -7,6 +7,7 @@ using Xunit;
 namespace PeldaNia.Tests
 {
     // The login screen's jobs, through MainForm against the server stand-in.
+    [Collection("launcher")]
     public class LauncherTests : IDisposable
     {
         public void Dispose() { Env.CloseAll(); Env.ResetData(); }

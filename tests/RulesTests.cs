@@ -7,6 +7,7 @@ using Xunit;
 namespace PeldaNia.Tests
 {
     // The rules the jobs rest on, each with its branches and error paths.
+    [Collection("launcher")]
     public class RulesTests
     {
         [Fact]

@@ -12,6 +12,7 @@ using Xunit;
 namespace PeldaNia.Tests
 {
     // Self-update, account shortcuts, diagnostics, uninstall and Discord presence.
+    [Collection("launcher")]
     public class ServicesTests : IDisposable
     {
         static readonly string Exe = Path.Combine(Env.Root, "src", "bin", "Debug", "net48", "PeldaNia.exe");
