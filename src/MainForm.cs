@@ -408,8 +408,9 @@ namespace PeldaNia
                 // A "Sem conexão" or failed-update message is kept instead of being replaced by
                 // "ready", so the player still sees that the manifest could not be fetched or the
                 // update failed. A flag is used because the label may not show that message yet:
-                // SetStatus only queues it for the UI thread.
-                if (flashReady && !keepStatus) SetStatus("Pronto para jogar.");
+                // SetStatus only queues it for the UI thread. After an update, the ready message
+                // is the update's, which the checks above have overwritten.
+                if (flashReady && !keepStatus) SetStatus(justUpdated ? "Launcher atualizado para a versão 2.5.1." : "Pronto para jogar.");
                 SetProgress(100);
             }
             finally

@@ -12,9 +12,7 @@ typedef struct { int left, top, right, bottom; } RECT;
 
 BOOL ReleaseCapture(void) { return 1; }
 HANDLE SendMessage(HANDLE w, int m, HANDLE wp, HANDLE lp) { return 0; }
-HANDLE SendMessageW(HANDLE w, int m, HANDLE wp, HANDLE lp) { return 0; }
 BOOL PostMessage(HANDLE w, int m, HANDLE wp, HANDLE lp) { return 1; }
-BOOL PostMessageW(HANDLE w, int m, HANDLE wp, HANDLE lp) { return 1; }
 HANDLE GetForegroundWindow(void) { return 0; }
 HANDLE SetFocus(HANDLE w) { return 0; }
 HANDLE WindowFromPoint(POINT p) { return 0; }
@@ -25,20 +23,16 @@ BOOL MoveWindow(HANDLE w, int x, int y, int cx, int cy, BOOL repaint) { return 1
 BOOL ShowWindow(HANDLE w, int cmd) { return 1; }
 BOOL SetWindowPos(HANDLE w, HANDLE after, int x, int y, int cx, int cy, unsigned flags) { return 1; }
 int GetWindowLong(HANDLE w, int i) { return 0; }
-int GetWindowLongW(HANDLE w, int i) { return 0; }
 int SetWindowLong(HANDLE w, int i, int v) { return 0; }
-int SetWindowLongW(HANDLE w, int i, int v) { return 0; }
 HANDLE GetMenu(HANDLE w) { return 0; }
 BOOL SetMenu(HANDLE w, HANDLE m) { return 1; }
 int GetMenuItemCount(HANDLE m) { return 0; }
 int GetMenuString(HANDLE m, unsigned i, uint16_t *s, int max, unsigned f) { if (max > 0) s[0] = 0; return 0; }
-int GetMenuStringW(HANDLE m, unsigned i, uint16_t *s, int max, unsigned f) { if (max > 0) s[0] = 0; return 0; }
 HANDLE GetSubMenu(HANDLE m, int i) { return 0; }
 unsigned GetMenuItemID(HANDLE m, int i) { return 0xFFFFFFFFu; }
 BOOL RegisterHotKey(HANDLE w, int id, unsigned mods, unsigned vk) { return 1; }
 BOOL UnregisterHotKey(HANDLE w, int id) { return 1; }
 HANDLE SetWindowsHookEx(int id, void *proc, HANDLE mod, unsigned thread) { return 0; }
-HANDLE SetWindowsHookExW(int id, void *proc, HANDLE mod, unsigned thread) { return 0; }
 BOOL UnhookWindowsHookEx(HANDLE h) { return 1; }
 HANDLE CallNextHookEx(HANDLE h, int code, HANDLE wp, HANDLE lp) { return 0; }
 BOOL PhysicalToLogicalPoint(HANDLE w, POINT *p) { return 1; }

@@ -55,6 +55,9 @@ namespace PeldaNia.Tests
                 Assert.Contains("Atualizando o launcher para 9.9.9", Env.LogText());
             }
             finally { Process.Start("pkill", "-f \"" + exe + "\"").WaitForExit(); }
+            // What the restarted copy shows, here in the test's own launcher.
+            Env.Fresh();
+            Assert.Equal("Launcher atualizado para a versão 2.5.1.", Env.Status(Env.Start(null, true)));
         }
 
         [Fact]
