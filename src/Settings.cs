@@ -43,7 +43,6 @@ namespace PeldaNia
             // A hand-edited file may hold nulls where the code expects a value.
             if (s.Accounts == null) s.Accounts = new List<Account>();
             if (s.Quality == null) s.Quality = "";
-            if (string.IsNullOrEmpty(s.Server)) s.Server = "http://localhost:8765";
             return s;
         }
 
