@@ -69,8 +69,9 @@ namespace PeldaNia.Tests
             Assert.True(first.HasExited);
             Assert.NotEqual(first.StartInfo.Arguments, Flash(g).StartInfo.Arguments);
 
+            // Ctrl+F5 this time, as the registered hotkey reaches the window.
             Env.EditData(d => ((System.Collections.Generic.Dictionary<string, object>)((object[])d["servers"])[0])["online"] = false);
-            MenuClick(g, "Recarregar o jogo");
+            Ui.Do(() => Ui.Call(g, "WndProc", Message.Create(g.Handle, Win32.WM_HOTKEY, (IntPtr)3, IntPtr.Zero)));
             Ui.WaitFor(() => Waiting(g).StartsWith("Não foi possível recarregar"), "motivo");
             Assert.Contains("o servidor Aurora não está disponível agora.", Waiting(g));
         }
