@@ -24,10 +24,7 @@ namespace PeldaNia.Tests
         static string UpdateServer(string launcherFile, List<string> log, out string data)
         {
             data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
-            File.Copy(Env.DataFile, data);
-            string file = data + ".src";
-            File.WriteAllText(file, File.ReadAllText(data).Replace("\"2.5.1\"", "\"9.9.9\"").Replace("../src/bin/Debug/net48/PeldaNia.exe", launcherFile));
-            File.Copy(file, data, true);
+            File.WriteAllText(data, File.ReadAllText(Env.DataFile).Replace("\"2.5.1\"", "\"9.9.9\"").Replace("../src/bin/Debug/net48/PeldaNia.exe", launcherFile));
             return Env.StartServer(data, log);
         }
 
