@@ -120,8 +120,8 @@ namespace PeldaNia.Tests
             RulerBar ruler = Ui.Field<RulerBar>(g, "ruler");
             Assert.Equal(height + 30, Ui.Get(() => g.ClientSize.Height));
             Assert.True(Ui.Get(() => ruler.Visible && Settings.Load().ShowRuler));
-            Ui.Do(() => { Ui.Call(ruler, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 100, 10, 0)); ruler.SetMouse(450); });
-            Assert.Equal("3,5", Ui.Get(() => ruler.DistanceText));
+            // Read in the same UI call: the window's 40 ms tracking moves the ruler's cursor too.
+            Assert.Equal("3,5", Ui.Get(() => { Ui.Call(ruler, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 100, 10, 0)); ruler.SetMouse(450); return ruler.DistanceText; }));
             MenuClick(g, "Mostrar régua inferior");
             Assert.Equal(height, Ui.Get(() => g.ClientSize.Height));
 

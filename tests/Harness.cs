@@ -25,10 +25,18 @@ namespace PeldaNia.Tests
             // The thread must not touch this class's statics while this constructor waits for it.
             var ready = new ManualResetEventSlim();
             Form made = null;
-            var t = new Thread(delegate () { made = new Form(); IntPtr h = made.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
+            Exception failed = null;
+            var t = new Thread(delegate ()
+            {
+                try { made = new Form(); IntPtr h = made.Handle; }
+                catch (Exception e) { failed = e; }
+                ready.Set();
+                if (failed == null) Application.Run();
+            }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
             ready.Wait();
+            if (failed != null) throw new InvalidOperationException("Sem a thread da interface", failed);
             host = made;
         }
 
@@ -110,7 +118,7 @@ namespace PeldaNia.Tests
         // The launcher keeps its title-bar menu only in the Menu button's click handler.
         public static ContextMenuStrip TitleMenu(Control form)
         {
-            Control button = All(form).OfType<ToolButton>().First(b => b.Text == "Menu");
+            Control button = Find<ToolButton>(form, "Menu");
             object key = typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             var events = (System.ComponentModel.EventHandlerList)typeof(System.ComponentModel.Component)
                 .GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(button);

@@ -114,7 +114,7 @@ namespace PeldaNia.Tests
         {
             Env.Fresh();
             MainForm f = Env.Start();
-            Control gear = Ui.Get(() => Ui.All(f).OfType<ToolButton>().First(b => b.Text == "Configurações"));
+            Control gear = Ui.Get(() => Ui.Find<ToolButton>(f, "Configurações"));
 
             Ui.Post(() => Ui.Click(gear));
             Form dlg = Ui.WaitForm(x => x.Text == "Configurações", "configurações");

@@ -106,14 +106,14 @@ namespace PeldaNia.Tests
             Assert.Equal(r.BaseStream.Length, r.BaseStream.Position);
 
             GameWindow g = Env.Play(f);
-            Ui.Do(() => Ui.Click(Ui.All(g).OfType<ToolButton>().First(b => b.Text == "Novo atalho")));
+            Ui.Do(() => Ui.Click(Ui.Find<ToolButton>(g, "Novo atalho")));
             Assert.StartsWith("Atalho criado", Ui.Get(() => Ui.Field<string>(Ui.Field<TitleBar>(g, "bar"), "status")));
             Env.CloseAll();
 
             f = Env.Start("ana");
             Ui.WaitFor(() => Ui.Field<List<GameWindow>>(f, "games").Count == 1, "jogo aberto pelo atalho");
             Env.CloseAll();
-            Settings s = Env.Fresh(x => x.Accounts.Add(new Account { User = "bruno" }));
+            Env.Fresh(x => x.Accounts.Add(new Account { User = "bruno" }));
             f = Env.Start("bruno");
             Ui.WaitFor(() => Ui.Field<Label>(f, "lblStatus").Text == "Digite a senha de bruno para entrar.", "pedido de senha");
         }
@@ -148,7 +148,7 @@ namespace PeldaNia.Tests
         {
             Env.Fresh();
             MainForm f = Env.Start();
-            Ui.Post(() => Ui.Click(Ui.All(f).OfType<ToolButton>().First(b => b.Text == "Configurações")));
+            Ui.Post(() => Ui.Click(Ui.Find<ToolButton>(f, "Configurações")));
             Form dlg = Ui.WaitForm(x => x.Text == "Configurações", "configurações");
             Assert.False(Ui.Get(() => Ui.Find<Button>(dlg, "Desinstalar o PeldaNia...").Enabled));
             Ui.Do(() => Ui.Click(Ui.Find<Button>(dlg, "Cancelar")));
@@ -175,26 +175,32 @@ namespace PeldaNia.Tests
         {
             string log = Path.GetTempFileName();
             Func<string> frames = () => File.ReadAllText(log);
+            Func<string> lastSet = () => frames().Split('\n').Last(l => l.Contains("SET_ACTIVITY"));
             Process discord = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Env.Root, "stubs", "build", "discord.exe") + "\" \"" + log + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 Env.Fresh();
                 MainForm f = Env.Start();
                 GameWindow aurora = Env.Play(f, "bruno", "bruno123");
-                Ui.WaitFor(() => frames().Contains("Servidor Aurora"), "presença do Aurora");
+                // Launchers of earlier tests may still be trying to reach Discord with their own
+                // account, so the wait is for this one's.
+                Ui.WaitFor(() => frames().Contains("Bruninho"), "presença do Aurora");
                 Assert.Contains("op=0 {\"v\":1,\"client_id\":\"1187000000000000042\"}", frames());
-                string set = frames().Split('\n').Last(l => l.Contains("SET_ACTIVITY"));
-                Assert.Contains("Bruninho", set);
+                string set = frames().Split('\n').Last(l => l.Contains("Bruninho"));
+                Assert.Contains("\"state\":\"Servidor Aurora\"", set);
                 Assert.Contains("\"timestamps\":{\"start\":" + aurora.StartedUnix + "}", set);
                 Assert.DoesNotContain("buttons", set);
 
                 Ui.Do(() => Ui.Field<ComboBox>(f, "cmbServers").SelectedIndex = 2);
                 GameWindow cometa = Env.Play(f);
                 Ui.WaitFor(() => frames().Contains("Servidor Cometa"), "presença do Cometa");
+                int auroraFrames = frames().Split('\n').Count(l => l.Contains("Servidor Aurora"));
                 Ui.Do(() => Ui.Call(aurora, "OnActivated", EventArgs.Empty));
-                Ui.WaitFor(() => frames().Split('\n').Last(l => l.Contains("SET_ACTIVITY")).Contains("Servidor Aurora"), "volta ao Aurora");
+                // The window system may still activate the newer window on its own, so the wait is
+                // for one more Aurora frame rather than for Aurora being the last.
+                Ui.WaitFor(() => frames().Split('\n').Count(l => l.Contains("Servidor Aurora")) > auroraFrames, "volta ao Aurora");
                 Ui.Do(() => { aurora.Close(); cometa.Close(); });
-                Ui.WaitFor(() => frames().Split('\n').Last(l => l.Contains("SET_ACTIVITY")).Contains("\"activity\":null"), "presença limpa");
+                Ui.WaitFor(() => lastSet().Contains("\"activity\":null"), "presença limpa");
             }
             finally { discord.Kill(); }
             Env.CloseAll();
