@@ -65,9 +65,10 @@ namespace PeldaNia
                 // The base renderer is not called, so this box and tick are the whole check mark.
                 using (var bg = new SolidBrush(Color.FromArgb(110, 76, 24)))
                     e.Graphics.FillRectangle(bg, rc);
-                TextRenderer.DrawText(e.Graphics, "✓", new Font("Segoe UI Symbol", 9f, FontStyle.Bold),
-                    rc, Color.FromArgb(255, 205, 110),
-                    TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (var tick = new Font("Segoe UI Symbol", 9f, FontStyle.Bold))
+                    TextRenderer.DrawText(e.Graphics, "✓", tick,
+                        rc, Color.FromArgb(255, 205, 110),
+                        TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         }
 

@@ -50,6 +50,7 @@ namespace PeldaNia {
         readonly Timer muteTimer = new Timer { Interval = 3000 };
         readonly Timer trackTimer = new Timer { Interval = 40 };
         static Image art;
+        static readonly Font WaitFont = new Font("Segoe UI", 12);   // shared by the wait labels, so a message makes no font of its own
         Bitmap backdrop;     // dark artwork backdrop cached for the current window size
 
         public GameWindow(Settings cfg, string user, string password, GameServer server) {
@@ -252,11 +253,12 @@ namespace PeldaNia {
         }
 
         public void ShowWait(string text) {
-            host.Controls.Clear();
+            // Disposing a control also takes it out of the panel; Clear alone would leak its handle.
+            while (host.Controls.Count > 0) host.Controls[0].Dispose();
             host.Controls.Add(new Label {
                 Text = text, ForeColor = Color.FromArgb(240, 233, 221), BackColor = Color.Black,
                 AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Dock = DockStyle.Fill,
-                Font = new Font("Segoe UI", 12)
+                Font = WaitFont
             });
         }
 
@@ -533,7 +535,7 @@ namespace PeldaNia {
                     Win32.SetWindowLong(wnd, Win32.GWL_STYLE, style);
                     int exStyle = Win32.GetWindowLong(wnd, Win32.GWL_EXSTYLE);
                     Win32.SetWindowLong(wnd, Win32.GWL_EXSTYLE, exStyle & ~Win32.WS_EX_APPWINDOW);
-                    host.Controls.Clear();
+                    while (host.Controls.Count > 0) host.Controls[0].Dispose();
                     Win32.SetParent(wnd, host.Handle);
                     Win32.ShowWindow(wnd, 1);   // SW_SHOWNORMAL
                     Win32.MoveWindow(wnd, 0, 0, host.Width, host.Height, true);

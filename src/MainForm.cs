@@ -789,7 +789,8 @@ namespace PeldaNia
                             catch { }
                         }
                 // Cache do Flash (navegador embutido) - a partida local do jogo fica em SharedObjects, não aqui.
-                Process.Start(new ProcessStartInfo("RunDll32.exe", "InetCpl.cpl,ClearMyTracksByProcess 8") { UseShellExecute = false, CreateNoWindow = true }).WaitForExit(30000);
+                using (Process clear = Process.Start(new ProcessStartInfo("RunDll32.exe", "InetCpl.cpl,ClearMyTracksByProcess 8") { UseShellExecute = false, CreateNoWindow = true }))
+                    clear.WaitForExit(30000);
                 SetStatus("Cache limpo (" + removed + " arquivos do jogo). Abra o jogo de novo.");
                 Log.Write("Cache limpo: " + removed + " arquivos");
             }

@@ -117,8 +117,9 @@ namespace PeldaNia
             try
             {
                 areaSize = area.Size; // logical snapshot
-                // The DWM source rectangle is the area's place inside the form.
-                areaInWindow = source.PointToClient(area.PointToScreen(Point.Empty));
+                // The DWM source rectangle (fSourceClientAreaOnly off) and SetWindowPos both count
+                // from the window's outer corner, so the area's place is taken from the form's bounds.
+                areaInWindow = area.PointToScreen(Point.Empty) - new Size(source.Location);
                 // One scale for both axes keeps the aspect. Example: a 1920x1080 monitor and a
                 // 1000x600 area give min(1.92, 1.8) = 1.8. The image is then 1800x1080, and dest
                 // starts at (60, 0), leaving 60-pixel bands at the sides.
