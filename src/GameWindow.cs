@@ -178,22 +178,22 @@ namespace PeldaNia {
             return s;
         }
 
-        /// <summary>Window sized to show the drawing area plus the 38-pixel title bar, with the stage below it.</summary>
+        /// <summary>Window sized to show the drawing area plus the title bar, with the stage below it.</summary>
         void FitWindow() {
             if (!fullScreen)
-                ClientSize = new Size(GameW, GameH + (cfg.ShowRuler ? RulerH : 0) + 38);
+                ClientSize = new Size(GameW, GameH + (cfg.ShowRuler ? RulerH : 0) + TitleBar.H);
             LayoutStage();
         }
 
         void LayoutStage() {
-            int w = ClientSize.Width, h = ClientSize.Height - 38;   // the title bar sits on top
+            int w = ClientSize.Width, h = ClientSize.Height - TitleBar.H;   // the title bar sits on top
             int ext = cfg.ShowRuler ? RulerH : 0;
             host.Size = new Size(GameW, GameH);
             ruler.Bounds = new Rectangle(0, GameH, GameW, RulerH);
             stage.Size = new Size(GameW, GameH + ext);
-            // The stage is centred horizontally and vertically below the 38-pixel title bar; the
+            // The stage is centred horizontally and vertically below the title bar; the
             // Max keeps it at the top-left when the window is smaller than the stage.
-            stage.Location = new Point(Math.Max(0, (w - GameW) / 2), 38 + Math.Max(0, (h - stage.Height) / 2));
+            stage.Location = new Point(Math.Max(0, (w - GameW) / 2), TitleBar.H + Math.Max(0, (h - stage.Height) / 2));
             // The cached backdrop depends on the stage position, so any layout change throws it
             // away.
             if (backdrop != null) { backdrop.Dispose(); backdrop = null; }
@@ -205,8 +205,8 @@ namespace PeldaNia {
         protected override void OnPaintBackground(PaintEventArgs e) {
             if (ClientSize.Width < 2 || ClientSize.Height < 2) return;
             if (fullScreen) {   // game centred on the artwork
-                Rectangle gameBounds = new Rectangle(0, 38, ClientSize.Width,
-                    Math.Max(1, ClientSize.Height - 38));
+                Rectangle gameBounds = new Rectangle(0, TitleBar.H, ClientSize.Width,
+                    Math.Max(1, ClientSize.Height - TitleBar.H));
                 if (backdrop == null || backdrop.Size != gameBounds.Size) {
                     if (backdrop != null) backdrop.Dispose();
                     backdrop = MakeBackdrop(gameBounds.Size);
@@ -239,7 +239,7 @@ namespace PeldaNia {
                 using (var veil = new SolidBrush(Color.FromArgb(150, 6, 4, 2)))
                     g.FillRectangle(veil, 0, 0, size.Width, size.Height);
                 // An amber glow around the game.
-                Rectangle board = new Rectangle(stage.Left, stage.Top - 38, stage.Width, stage.Height);
+                Rectangle board = new Rectangle(stage.Left, stage.Top - TitleBar.H, stage.Width, stage.Height);
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 for (int i = 1; i <= 10; i++) {
                     // Ten rings two pixels apart fade from alpha 26 down to 8 going outwards.

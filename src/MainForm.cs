@@ -68,10 +68,10 @@ namespace PeldaNia
             catch { }
 
             BuildUi();
-            // Every control built so far moves down 38 px to leave room for the title bar.
+            // Every control built so far moves down by the title bar's height to leave room for it.
             // BuildTitleBar runs after this loop so the bar itself stays at the top, and
-            // OnPaintBackground shifts by the same 38.
-            foreach (Control c in Controls) c.Top += 38;
+            // OnPaintBackground shifts by the same height.
+            foreach (Control c in Controls) c.Top += TitleBar.H;
             BuildTitleBar();
             Shown += delegate { StartChecks(); };
             // The periodic refresh is skipped while CheckAll runs, because CheckAll already calls
@@ -284,10 +284,10 @@ namespace PeldaNia
             if (ClientSize.Width < 2 || ClientSize.Height < 2) return;
             Graphics g = e.Graphics;
             GraphicsState state = g.Save();
-            // This 38 px offset must match the control shift in the constructor, or the painted
+            // This offset must match the control shift in the constructor, or the painted
             // card would not line up with the CardPanel placed at CardBounds.
-            g.TranslateTransform(0, 38);
-            var area = new Rectangle(0, 0, ClientSize.Width, ClientSize.Height - 38);
+            g.TranslateTransform(0, TitleBar.H);
+            var area = new Rectangle(0, 0, ClientSize.Width, ClientSize.Height - TitleBar.H);
 
             if (background != null)
             {
