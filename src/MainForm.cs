@@ -191,7 +191,7 @@ namespace PeldaNia
             // Barra inferior
             progress = new ProgressBar { Location = new Point(40, 500), Size = new Size(880, 10), Style = ProgressBarStyle.Continuous };
             lblStatus = new Label { Text = "Iniciando...", ForeColor = TextMain, BackColor = Color.Transparent, Location = new Point(40, 516), Size = new Size(640, 20) };
-            lblVersion = new Label { Text = "v2.5.1", ForeColor = TextMuted, BackColor = Color.Transparent, AutoSize = true, Location = new Point(40, 546) };
+            lblVersion = new Label { Text = "v" + Updater.Current, ForeColor = TextMuted, BackColor = Color.Transparent, AutoSize = true, Location = new Point(40, 546) };
             var site = NewLink("Site", new Point(700, 546));
             site.LinkClicked += delegate { OpenSite("/"); };
             var shots = NewLink("Capturas", new Point(744, 546));
@@ -204,7 +204,7 @@ namespace PeldaNia
         // ------------------------------------------------------------ barra de título
         void BuildTitleBar()
         {
-            var bar = new TitleBar { Caption = "Launcher v2.5.1" };
+            var bar = new TitleBar { Caption = "Launcher v" + Updater.Current };
             ContextMenuStrip menu = DarkMenu.Create();
             DarkMenu.Item(menu.Items, "Abrir o site", null, delegate { OpenSite("/"); });
             DarkMenu.Item(menu.Items, "Baixar / compartilhar o launcher", null, delegate { OpenSite("/baixar"); });
@@ -341,7 +341,7 @@ namespace PeldaNia
         // ------------------------------------------------------------ atualização
         void StartChecks()
         {
-            if (justUpdated) SetStatus("Launcher atualizado para a versão 2.5.1.");
+            if (justUpdated) SetStatus("Launcher atualizado para a versão " + Updater.Current + ".");
             // Abriu só para escolher a conta: senha já salva, foco no botão Entrar.
             if (txtPass.Text.Length > 0 && cmbUser.Text.Length > 0) btnLogin.Focus();
             else if (cmbUser.Text.Length > 0) txtPass.Focus();
@@ -410,7 +410,7 @@ namespace PeldaNia
                 // update failed. A flag is used because the label may not show that message yet:
                 // SetStatus only queues it for the UI thread. After an update, the ready message
                 // is the update's, which the checks above have overwritten.
-                if (flashReady && !keepStatus) SetStatus(justUpdated ? "Launcher atualizado para a versão 2.5.1." : "Pronto para jogar.");
+                if (flashReady && !keepStatus) SetStatus(justUpdated ? "Launcher atualizado para a versão " + Updater.Current + "." : "Pronto para jogar.");
                 SetProgress(100);
             }
             finally
@@ -812,7 +812,7 @@ namespace PeldaNia
                     string extra = "";
                     // The executable is compared only when the manifest lists this same version.
                     // For another version the hash would not apply.
-                    if (l != null && Net.Str(l, "version") == "2.5.1")
+                    if (l != null && Net.Str(l, "version") == Updater.Current)
                         extra = string.Equals(Net.Sha256(Application.ExecutablePath), Net.Str(l, "sha256"), StringComparison.OrdinalIgnoreCase)
                             ? " Launcher original."
                             : " ATENÇÃO: este launcher difere do oficial; baixe de novo pelo site.";
@@ -852,7 +852,7 @@ namespace PeldaNia
                 var info = new Label
                 {
                     Text = "Atalhos no jogo: Ctrl+F12 captura de tela (salva em Imagens\\PeldaNia) · Ctrl+F8 som · Ctrl+F5 recarregar · Ctrl+F11 tela cheia. " +
-                           "Botão Opções na barra do jogo: qualidade, régua, foco automático, sempre no topo e mais.\n\nVersão 2.5.1" + (Installer.IsInstalledCopy ? "  ·  instalado" : "  ·  sem instalar (portátil)"),
+                           "Botão Opções na barra do jogo: qualidade, régua, foco automático, sempre no topo e mais.\n\nVersão " + Updater.Current + (Installer.IsInstalledCopy ? "  ·  instalado" : "  ·  sem instalar (portátil)"),
                     ForeColor = Color.DimGray, Location = new Point(16, 270), Size = new Size(428, 88)
                 };
                 var ok = new Button { Text = "Salvar", DialogResult = DialogResult.OK, Location = new Point(278, 372), Size = new Size(80, 30) };
