@@ -598,7 +598,7 @@ namespace PeldaNia {
             uint cmd;
             if (flashWnd == IntPtr.Zero || cfg.Quality.Length == 0 ||
                 !qualityCmd.TryGetValue(cfg.Quality, out cmd)) { UpdateState(); return; }
-            Win32.PostMessage(flashWnd, Win32.WM_COMMAND, (IntPtr) (long) cmd, IntPtr.Zero);
+            Win32.PostMessage(flashWnd, Win32.WM_COMMAND, (IntPtr) cmd, IntPtr.Zero);
             UpdateState();
         }
 

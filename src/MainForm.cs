@@ -348,8 +348,7 @@ namespace PeldaNia
             // A user passed in at start overrides the remembered one. The auto-login itself waits
             // until CheckAll has finished.
             if (autoUser != null) { cmbUser.Text = autoUser; FillSavedPassword(); }
-            var t = new Thread(CheckAll) { IsBackground = true };
-            t.Start();
+            new Thread(CheckAll) { IsBackground = true }.Start();
             statusTimer.Start();
         }
 
@@ -566,7 +565,7 @@ namespace PeldaNia
             if (selected < 0) { Account prev = cfg.Find(user); if (prev != null) selected = prev.LastServer; }
 
             bool remember = chkRemember.Checked;
-            var thread = new Thread(delegate ()
+            new Thread(delegate ()
             {
                 try
                 {
@@ -628,8 +627,7 @@ namespace PeldaNia
                     // Login stays disabled if the startup update check is still running.
                     Ui(delegate { btnLogin.Enabled = !updating; UpdatePlayButton(); });
                 }
-            }) { IsBackground = true };
-            thread.Start();
+            }) { IsBackground = true }.Start();
         }
 
         void ShowLogin()

@@ -97,8 +97,7 @@ namespace PeldaNia
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
-            Size cs = ClientSize;
-            if (cs.Width < 2 || ClientSize.Height < 2) return;
+            if (ClientSize.Width < 2 || ClientSize.Height < 2) return;
             Graphics g = e.Graphics;
             var rc = ClientRectangle;
 
@@ -124,8 +123,7 @@ namespace PeldaNia
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Size csu = ClientSize;
-            if (csu.Width < 2 || ClientSize.Height < 2) return;
+            if (ClientSize.Width < 2 || ClientSize.Height < 2) return;
             base.OnPaint(e);
             Graphics g = e.Graphics;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;

@@ -84,8 +84,7 @@ namespace PeldaNia
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Size csu = ClientSize;
-            if (csu.Width < 2 || ClientSize.Height < 2) return;
+            if (ClientSize.Width < 2 || ClientSize.Height < 2) return;
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
 
