@@ -159,10 +159,10 @@ namespace PeldaNia {
             miRuler = DarkMenu.Item(s.Items, "Mostrar régua inferior", null, (o, e) => Command("ruler"));
 
             var qualityMenu = DarkMenu.Item(s.Items, "Qualidade gráfica", null, null);
-            string[] qn = { "Alta", "Média", "Baixa (PCs fracos)" };
+            string[] qualityNames = { "Alta", "Média", "Baixa (PCs fracos)" };
             for (int i = 0; i < 3; i++) {
                 string key = QualityKeys[i];
-                miQuality[i] = DarkMenu.Item(qualityMenu.DropDownItems, qn[i], null, (o, e) => SetQuality(key));
+                miQuality[i] = DarkMenu.Item(qualityMenu.DropDownItems, qualityNames[i], null, (o, e) => SetQuality(key));
             }
             DarkMenu.Style(qualityMenu.DropDown);
             DarkMenu.Item(s.Items, "Tela cheia", "Ctrl+F11", (o, e) => Command("full"));
@@ -205,13 +205,13 @@ namespace PeldaNia {
         protected override void OnPaintBackground(PaintEventArgs e) {
             if (ClientSize.Width < 2 || ClientSize.Height < 2) return;
             if (fullScreen) {   // game centred on the artwork
-                Rectangle gameBounds = new Rectangle(0, TitleBar.H, ClientSize.Width,
+                Rectangle area = new Rectangle(0, TitleBar.H, ClientSize.Width,
                     Math.Max(1, ClientSize.Height - TitleBar.H));
-                if (backdrop == null || backdrop.Size != gameBounds.Size) {
+                if (backdrop == null || backdrop.Size != area.Size) {
                     if (backdrop != null) backdrop.Dispose();
-                    backdrop = MakeBackdrop(gameBounds.Size);
+                    backdrop = MakeBackdrop(area.Size);
                 }
-                e.Graphics.DrawImageUnscaled(backdrop, gameBounds.Location);
+                e.Graphics.DrawImageUnscaled(backdrop, area.Location);
                 return;
             }
             base.OnPaintBackground(e);
@@ -276,14 +276,14 @@ namespace PeldaNia {
             if (WindowState == FormWindowState.Minimized || !Visible) return;   // idle while minimised or hidden
             KeepFlashInPlace();
             Point cur = Cursor.Position;
-            Rectangle rule = host.RectangleToScreen(host.ClientRectangle);
-            Rectangle hover = Rectangle.Union(rule, ruler.Visible ? ruler.RectangleToScreen(ruler.ClientRectangle) : rule);
+            Rectangle game = host.RectangleToScreen(host.ClientRectangle);
+            Rectangle hover = Rectangle.Union(game, ruler.Visible ? ruler.RectangleToScreen(ruler.ClientRectangle) : game);
             // The cursor counts as "over" only when the window under it belongs to this form, so
             // another window covering the game does not move the ruler or take focus.
             bool over = hover.Contains(cur) && Win32.WindowFromPoint(cur) != IntPtr.Zero &&
                 IsOurWindow(Win32.WindowFromPoint(cur));
-            if (ruler.Visible) ruler.SetMouse(over ? cur.X - rule.Left : -1);
-            bool onGame = over && rule.Contains(cur);
+            if (ruler.Visible) ruler.SetMouse(over ? cur.X - game.Left : -1);
+            bool onGame = over && game.Contains(cur);
             // Focus is taken only when the cursor first enters the game and this window is in
             // front, so clicks elsewhere in the window keep their keyboard focus.
             if (onGame && !cursorInside && cfg.AutoFocus && Win32.GetForegroundWindow() == Handle) FocusGame();

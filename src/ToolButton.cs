@@ -108,17 +108,17 @@ namespace PeldaNia
             string icon = HasMdl2 ? Glyph : Fallback;
             // Warm amber when engaged, the normal text colour otherwise.
             Color iconCol = Checked ? Color.FromArgb(255, 205, 110) : ForeColor;
-            Size is1 = TextRenderer.MeasureText(icon, GlyphFont, Size.Empty, flags);
-            Size ts = Text.Length > 0 ? TextRenderer.MeasureText(Text, Font, Size.Empty, flags) : Size.Empty;
+            Size iconSize = TextRenderer.MeasureText(icon, GlyphFont, Size.Empty, flags);
+            Size textSize = Text.Length > 0 ? TextRenderer.MeasureText(Text, Font, Size.Empty, flags) : Size.Empty;
             // Icon, a 6 px gap and the label are centred as one block. Example: width 90, icon 16
             // and label 40 give 62, so drawing starts at x 14.
-            int total = is1.Width + (Text.Length > 0 ? 6 + ts.Width : 0);
+            int total = iconSize.Width + (Text.Length > 0 ? 6 + textSize.Width : 0);
             int lx = (Width - total) / 2;
             TextRenderer.DrawText(g, icon, GlyphFont,
-                new Point(lx, (Height - is1.Height) / 2 + (HasMdl2 ? 1 : 0)), iconCol, flags);
+                new Point(lx, (Height - iconSize.Height) / 2 + (HasMdl2 ? 1 : 0)), iconCol, flags);
             if (Text.Length > 0)
                 TextRenderer.DrawText(g, Text, Font,
-                    new Point(lx + is1.Width + 6, (Height - ts.Height) / 2), iconCol, flags);
+                    new Point(lx + iconSize.Width + 6, (Height - textSize.Height) / 2), iconCol, flags);
         }
     }
 }
