@@ -59,7 +59,6 @@ namespace PeldaNia {
             Password = password;
             Server = server;
 
-            // A server name that only repeats the product's name adds nothing to the title.
             string sname = (server.Name ?? "").Trim();
             // These names only repeat the product's name, so they are left out of the title.
             if (sname.Equals("PeldaNia", StringComparison.OrdinalIgnoreCase) ||
@@ -477,7 +476,7 @@ namespace PeldaNia {
             Process p = sender as Process;
             // A reload clears or replaces the current player before it stops the old one, so an
             // exit from the old process fails this check and shows no crash prompt.
-            if (p == null || p != flash || closing) return;     // a reload replaced this player
+            if (p == null || p != flash || closing) return;
             int code = 0;
             // ExitCode can throw when the process information is gone; the message then shows code
             // 0.
@@ -506,10 +505,10 @@ namespace PeldaNia {
             IntPtr wnd = IntPtr.Zero;
             // 150 tries with a 100 ms pause between them gives about 15 seconds before the
             // player's window is given up on.
-            for (int i = 0; i < 150 && wnd == IntPtr.Zero; i++) {   // ~15 s for the window to appear
+            for (int i = 0; i < 150 && wnd == IntPtr.Zero; i++) {
                 // The search gives up as soon as this player exits or a reload swaps in another
                 // one, so two search threads never embed at once.
-                if (p.HasExited || p != flash) return;               // a reload replaced this player
+                if (p.HasExited || p != flash) return;
                 wnd = Win32.FindMainWindow(p.Id);
                 if (wnd == IntPtr.Zero) System.Threading.Thread.Sleep(100);
             }
@@ -519,7 +518,7 @@ namespace PeldaNia {
                     // This runs on the UI thread some time after the search thread found the
                     // window, so a reload in between may have replaced the player; the stale
                     // window is then left alone.
-                    if (p != flash || IsDisposed) return;       // a reload replaced this player mid-embed
+                    if (p != flash || IsDisposed) return;
                     flashWnd = wnd;
                     // The player's menu is read before SetMenu removes it, because the quality
                     // command IDs come only from that menu.
@@ -548,7 +547,7 @@ namespace PeldaNia {
                     // The first quality command can come before the player has fully loaded the
                     // game, so it is sent once more after 25 seconds, and only if this player is
                     // still the current one.
-                    var again = new Timer { Interval = 25000 };         // apply the quality once more after 25 s
+                    var again = new Timer { Interval = 25000 };
                     again.Tick += delegate { again.Stop(); again.Dispose(); if (p == flash) ApplyQuality(); };
                     again.Start();
                 });
@@ -666,7 +665,7 @@ namespace PeldaNia {
                 if (menu.Visible) menu.Close();
                 Activate();
                 // Update paints pending regions first so the frame captured is the current one.
-                Update();   // repaint first so the frame captured is the current one
+                Update();
                 // In zoom the game is captured where the overlay shows it on screen, otherwise
                 // where the host panel is.
                 Rectangle r = zoom != null ? zoom.GameOnScreen : host.RectangleToScreen(host.ClientRectangle);

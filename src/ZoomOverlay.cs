@@ -116,7 +116,7 @@ namespace PeldaNia
         {
             try
             {
-                areaSize = area.Size; // logical snapshot
+                areaSize = area.Size;
                 // The DWM source rectangle (fSourceClientAreaOnly off) and SetWindowPos both count
                 // from the window's outer corner, so the area's place is taken from the form's bounds.
                 areaInWindow = area.PointToScreen(Point.Empty) - new Size(source.Location);
