@@ -1,25 +1,17 @@
 using System;
 using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Net;
-using System.Net.Security;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace PeldaNia
 {
-    // ===================================================================== UI
     class MainForm : ShellForm
     {
         static readonly Color Accent = Color.FromArgb(240, 160, 32), Accent2 = Color.FromArgb(255, 192, 77);
